@@ -69,6 +69,26 @@ namespace QuizAmstrad.Tests
         }
 
         [Fact]
+        public void LaRadioNeRejoueJamaisLeMemeMorceauAuRemelange()
+        {
+            var radio = new RadioCpc(Bibliotheque(Ym(10, Ton(100)), Ym(10, Ton(200))));
+            var titres = new List<string>();
+            var assez = new ManualResetEventSlim();
+            radio.Changement += (s, e) =>
+            {
+                string titre = radio.Titre;
+                lock (titres) if (titre != null && titres.Count < 12) titres.Add(titre);
+                if (titres.Count == 12) assez.Set();
+            };
+
+            radio.Allumer();
+            Assert.True(assez.Wait(60000));
+            radio.Dispose();
+
+            for (int i = 1; i < titres.Count; i++) Assert.NotEqual(titres[i - 1], titres[i]);
+        }
+
+        [Fact]
         public void ArchiveLhaRendLOriginalEtRefuseCeQuElleNeSaitPasLire()
         {
             string dossier = Path.Combine(DemarrageTests.Racine(), "tests", "Donnees");
