@@ -77,8 +77,11 @@ namespace QuizAmstrad.Tests
             radio.Changement += (s, e) =>
             {
                 string titre = radio.Titre;
-                lock (titres) if (titre != null && titres.Count < 12) titres.Add(titre);
-                if (titres.Count == 12) assez.Set();
+                lock (titres)
+                {
+                    if (titre != null && titres.Count < 12) titres.Add(titre);
+                    if (titres.Count == 12) assez.Set();
+                }
             };
 
             radio.Allumer();
