@@ -74,13 +74,17 @@ namespace QuizAmstrad.Tests
             var radio = new RadioCpc(Bibliotheque(Ym(10, Ton(100)), Ym(10, Ton(200))));
             var titres = new List<string>();
             var assez = new ManualResetEventSlim();
+            // Seuls comptent les morceaux que le fil « Radio » annonce en les choisissant :
+            // Allumer signale aussi, sur le fil appelant, et peut relire le premier titre.
+            // 32 titres : 15 remélanges, où sans la règle deux morceaux se suivraient une fois sur deux.
             radio.Changement += (s, e) =>
             {
+                if (Thread.CurrentThread.Name != "Radio") return;
                 string titre = radio.Titre;
                 lock (titres)
                 {
-                    if (titre != null && titres.Count < 12) titres.Add(titre);
-                    if (titres.Count == 12) assez.Set();
+                    if (titre != null && titres.Count < 32) titres.Add(titre);
+                    if (titres.Count == 32) assez.Set();
                 }
             };
 
