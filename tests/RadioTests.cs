@@ -96,6 +96,31 @@ namespace QuizAmstrad.Tests
         }
 
         [Fact]
+        public void LaRadioTireAuHasardSonPremierMorceau()
+        {
+            // Vingt radios neuves sur deux morceaux : chacun doit ouvrir au moins une fois.
+            var premiers = new HashSet<string>();
+            for (int essai = 0; essai < 20; essai++)
+            {
+                var radio = new RadioCpc(Bibliotheque(Ym(10, Ton(100)), Ym(10, Ton(200))));
+                var annonce = new ManualResetEventSlim();
+                string premier = null;
+                radio.Changement += (s, e) =>
+                {
+                    if (Thread.CurrentThread.Name != "Radio" || premier != null) return;
+                    premier = radio.Titre;
+                    annonce.Set();
+                };
+
+                radio.Allumer();
+                Assert.True(annonce.Wait(10000));
+                radio.Dispose();
+                premiers.Add(premier);
+            }
+            Assert.Equal(new[] { "morceau 0", "morceau 1" }, premiers.OrderBy(t => t));
+        }
+
+        [Fact]
         public void ArchiveLhaRendLOriginalEtRefuseCeQuElleNeSaitPasLire()
         {
             string dossier = Path.Combine(DemarrageTests.Racine(), "tests", "Donnees");

@@ -14,6 +14,7 @@ namespace QuizAmstrad.Radio
         private readonly Melangeur melangeur = new Melangeur();
         private readonly List<int> ordre;
         private int position;
+        private int derniere = -1;
 
         private sealed class Ecoute
         {
@@ -163,16 +164,15 @@ namespace QuizAmstrad.Radio
             {
                 if (position >= ordre.Count)
                 {
-                    int dernier = ordre.Count > 0 ? ordre[ordre.Count - 1] : -1;
                     melangeur.Melanger(ordre);
-                    if (ordre.Count > 1 && ordre[0] == dernier)
+                    if (ordre.Count > 1 && ordre[0] == derniere)
                     {
                         ordre[0] = ordre[ordre.Count - 1];
-                        ordre[ordre.Count - 1] = dernier;
+                        ordre[ordre.Count - 1] = derniere;
                     }
                     position = 0;
                 }
-                choisie = ordre[position++];
+                choisie = derniere = ordre[position++];
             }
             return choisie;
         }
