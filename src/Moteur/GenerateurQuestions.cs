@@ -57,9 +57,7 @@ namespace QuizAmstrad.Moteur
                 CleReponse = Comparaison.Cle(reponse),
                 CleTitre = Comparaison.CleTitre(titre),
                 ClesEditeur = mode == ModeDeJeu.Editeur ? Comparaison.ClesEditeur(reponse) : null,
-                /// <daiso>
-                /// Pcw s'écrit (pcw) dans le corps du titre.
-                /// </daiso>
+                // Pcw s'écrit (pcw) dans le corps du titre.
                 Pcw = titre.IndexOf("(pcw)", System.StringComparison.OrdinalIgnoreCase) >= 0
             };
         }
@@ -94,9 +92,9 @@ namespace QuizAmstrad.Moteur
             };
         }
 
-        /// <daiso>
+        /// <summary>
         /// 200 tirages aléatoires, puis repli sur tous les candidats melangés.
-        /// </daiso>
+        /// </summary>
         private void Completer(List<Candidat> choisis, HashSet<string> interdites,
             Candidat bon, System.Func<Candidat, bool> accepte)
         {
@@ -131,14 +129,12 @@ namespace QuizAmstrad.Moteur
         private static bool MemeMachine(Candidat a, Candidat b)
         {
             return a.Pcw == b.Pcw;
-    }
+        }
 
         private static bool MemeEpoque(Candidat a, Candidat b)
         {
-            /// <daiso>
-            /// Écart de 3 ans au plus. Un jeu sans année ne ressemble qu'à un
-            /// autre jeu sans année.
-            /// </daiso>
+            // Écart de 3 ans au plus. Un jeu sans année ne ressemble qu'à un
+            // autre jeu sans année.
             return a.Jeu.Annee.HasValue && b.Jeu.Annee.HasValue
                 ? System.Math.Abs(a.Jeu.Annee.Value - b.Jeu.Annee.Value) <= EcartAnnees
                 : a.Jeu.Annee == b.Jeu.Annee;

@@ -31,7 +31,7 @@ namespace QuizAmstrad.Moteur
         public Question Question { get; private set; }
         public int Total { get { return ordre.Count; } }
         public int Numero { get { return System.Math.Min(position + 1, Total); } }
-        public bool Terminee { get {return Question == null ; } }
+        public bool Terminee { get { return Question == null; } }
 
         public ResultatReponse Repondre(int index)
         {
