@@ -31,14 +31,14 @@ namespace QuizAmstrad.Radio
             string format = donnees.Length < 34 ? "" : Encoding.ASCII.GetString(donnees, 0, 12);
             if (format != "YM5!LeOnArD!" && format != "YM6!LeOnArD!") throw new InvalidDataException("YM: format");
             Trames = LireInt32(12);
-            entrelace = (LireInt32(RegistresParTrame) & 1) != 0;
-            int samples = LireInt16(20);
+            entrelace = (LireInt32(16) & 1) != 0;
+            int echantillons = LireInt16(20);
             int horloge = LireInt32(22);
             TramesParSeconde = LireInt16(26);
             if (horloge != HorlogeCpc) throw new InvalidDataException("YM: clock " + horloge);
             if (TramesParSeconde < 25 || TramesParSeconde > 1000) throw new InvalidDataException("YM: frame rate");
             int position = 34 + LireInt16(32);
-            for (int i = 0; i < samples; i++)
+            for (int i = 0; i < echantillons; i++)
             {
                 int longueur = LireInt32(position);
                 if (longueur < 0 || longueur > donnees.Length) throw new InvalidDataException("YM: sample");
@@ -65,10 +65,10 @@ namespace QuizAmstrad.Radio
 
         public void Appliquer(int trame, PuceAY puce)
         {
-            for (int r = 0; r < 14; r++)
+            for (int r = 0; r < PuceAY.NombreRegistres; r++)
             {
                 byte v = Registre(trame, r);
-                if (r != 13 || v != PasDEcriture) puce.Ecrire(r, v);
+                if (r != PuceAY.FormeEnveloppe || v != PasDEcriture) puce.Ecrire(r, v);
             }
         }
 
@@ -79,7 +79,7 @@ namespace QuizAmstrad.Radio
             {
                 int volume = Registre(trame, 8 + canal) & 0x1F;
                 bool bruit = (melange >> canal & 9) != 9;
-                if ((volume & RegistresParTrame) != 0 || (bruit && volume != 0)) return true;
+                if ((volume & 0x10) != 0 || (bruit && volume != 0)) return true;
             }
             return false;
         }
