@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -39,9 +40,8 @@ namespace QuizAmstrad.Interface
             {
                 Avertissement.Text = Langue.Texte("Menu.Anomalies", collection.Problemes.Count);
                 // Jusqu'à 20 anomalies : au-delà l'infobulle deviendrait illisible.
-                Avertissement.ToolTip = string.Join("\n", System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Take(collection.Problemes, 20),
-                    p => Langue.Texte("Probleme." + p.Type, p.Detail)));
+                Avertissement.ToolTip = string.Join("\n", collection.Problemes.Take(20)
+                    .Select(p => Langue.Texte("Probleme." + p.Type, p.Detail)));
                 Avertissement.Visibility = Visibility.Visible;
             }
 
