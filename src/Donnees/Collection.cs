@@ -86,7 +86,7 @@ namespace QuizAmstrad.Donnees
             List<Jeu> valides = new List<Jeu>(contenu.Jeux.Length);
             List<Probleme> problèmes = new List<Probleme>();
             HashSet<string> identifiants = new HashSet<string>();
-            HashSet<string> images = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> imagesVues = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Jeu jeu in contenu.Jeux)
             {
                 if (jeu == null || string.IsNullOrEmpty(jeu.Id) || !identifiants.Add(jeu.Id))
@@ -99,13 +99,13 @@ namespace QuizAmstrad.Donnees
                     problèmes.Add(new Probleme(TypeProbleme.ImageManquante, jeu.Id));
                     continue;
                 }
-                if (!images.Add(jeu.Image))
+                if (!imagesVues.Add(jeu.Image))
                 {
                     problèmes.Add(new Probleme(TypeProbleme.ImagePartagee, jeu.Image));
                 }
                 valides.Add(jeu);
             }
-            problèmes.AddRange(this.images.Keys.Where(nom => !images.Contains(nom))
+            problèmes.AddRange(this.images.Keys.Where(nom => !imagesVues.Contains(nom))
                 .Select(nom => new Probleme(TypeProbleme.ImageSansFiche, nom)));
             Jeux = valides.AsReadOnly();
             Problemes = problèmes.AsReadOnly();

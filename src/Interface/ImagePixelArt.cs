@@ -52,17 +52,17 @@ namespace QuizAmstrad.Interface
 
             int sw = source.PixelWidth;
             int sh = source.PixelHeight;
-            double aire = Math.Floor(ActualWidth * ppp);
+            double aireL = Math.Floor(ActualWidth * ppp);
             double aireH = Math.Floor(ActualHeight * ppp);
-            double brut = Math.Min((aire - MargeCadre * 2) / sw, (aireH - MargeCadre * 2) / sh);
+            double brut = Math.Min((aireL - MargeCadre * 2) / sw, (aireH - MargeCadre * 2) / sh);
             if (brut <= 0) return;
 
             double entier = Math.Floor(brut);
-            bool growthEntier = entier >= 1 && entier >= brut * RemplissageMinimal;
-            double facteur = growthEntier ? entier : brut;
+            bool agrandissementEntier = entier >= 1 && entier >= brut * RemplissageMinimal;
+            double facteur = agrandissementEntier ? entier : brut;
 
             BitmapSource aDessiner = source;
-            if (!growthEntier && brut > 1)
+            if (!agrandissementEntier && brut > 1)
             {
                 int facteurAgrandi = (int)Math.Ceiling(brut);
                 if (agrandie == null || facteurAgrandie != facteurAgrandi)
@@ -76,11 +76,11 @@ namespace QuizAmstrad.Interface
             // ones: the pre-enlarged texture is scaled down on the graphics card,
             // and nearest neighbour would give the pixels uneven sizes.
             RenderOptions.SetBitmapScalingMode(this,
-                growthEntier ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality);
+                agrandissementEntier ? BitmapScalingMode.NearestNeighbor : BitmapScalingMode.HighQuality);
 
             double largeur = Math.Round(sw * facteur);
             double hauteur = Math.Round(sh * facteur);
-            double x = Math.Floor((aire - largeur) / 2);
+            double x = Math.Floor((aireL - largeur) / 2);
             double y = Math.Floor((aireH - hauteur) / 2);
             Func<double, Rect> rect = marge => new Rect(
                 (x - marge) / ppp, (y - marge) / ppp, (largeur + marge * 2) / ppp, (hauteur + marge * 2) / ppp);

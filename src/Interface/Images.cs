@@ -61,7 +61,8 @@ namespace QuizAmstrad.Interface
             }
             BitmapSource resultat = BitmapSource.Create(w2, h * facteur, 96, 96,
                 PixelFormats.Bgr32, null, dest, w2 * 4);
-            resultat.Freeze(); return resultat;
+            resultat.Freeze();
+            return resultat;
         }
     }
 }

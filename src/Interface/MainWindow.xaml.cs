@@ -49,8 +49,8 @@ namespace QuizAmstrad.Interface
 
         public void DemarrerPartie(ModeDeJeu mode)
         {
-            GenerateurQuestions jeux = mode == ModeDeJeu.Titre ? questionsTitre : questionsEditeur;
-            Partie partie = new Partie(jeux, melangeur);
+            GenerateurQuestions generateur = mode == ModeDeJeu.Titre ? questionsTitre : questionsEditeur;
+            Partie partie = new Partie(generateur, melangeur);
             Fond.Grille = false;
             Ecran.Content = new EcranQuiz(this, collection, partie);
         }
@@ -99,13 +99,13 @@ namespace QuizAmstrad.Interface
         private void ActualiserRadio()
         {
             bool allumee = radio.Allumee;
-            string histoire = radio.Titre;
+            string titre = radio.Titre;
             string etat = Langue.Texte(allumee ? "Radio.Eteindre" : radio.EnPanne ? "Radio.EnPanne" : "Radio.Allumer");
             BoutonRadio.IsChecked = allumee;
-            BoutonRadio.ToolTip = allumee && histoire != null ? histoire + "\n" + etat : etat;
+            BoutonRadio.ToolTip = allumee && titre != null ? titre + "\n" + etat : etat;
             AutomationProperties.SetName(BoutonRadio, etat);
             // Le narrateur lit le titre en cours comme aide.
-            AutomationProperties.SetHelpText(BoutonRadio, histoire ?? "");
+            AutomationProperties.SetHelpText(BoutonRadio, titre ?? "");
         }
 
         public void Quitter()

@@ -27,12 +27,11 @@ namespace QuizAmstrad.Radio
             finSource = fin;
         }
 
-
         public static byte[] Extraire(byte[] fichier)
         {
-            bool LHA = fichier.Length > 24 && fichier[2] == '-' && fichier[3] == 'l'
+            bool estLha = fichier.Length > 24 && fichier[2] == '-' && fichier[3] == 'l'
                 && fichier[4] == 'h' && fichier[6] == '-';
-            if (!LHA) return fichier;
+            if (!estLha) return fichier;
             int entete = fichier[20];
             if (fichier[5] != '5' || entete > 1) throw new InvalidDataException(
                 "LHA: -lh" + (char)fichier[5] + "- / level " + entete);

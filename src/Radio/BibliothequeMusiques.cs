@@ -31,9 +31,9 @@ namespace QuizAmstrad.Radio
             this.flux = flux;
             var tete = new BinaryReader(flux, Encoding.UTF8);
             if (tete.ReadInt32() != Signature) throw new InvalidDataException("musiques.pak: signature");
-            byte[] methode = tete.ReadBytes(tete.ReadInt32());
+            byte[] indexCompresse = tete.ReadBytes(tete.ReadInt32());
             long position = flux.Position;
-            using (var compressee = new DeflateStream(new MemoryStream(methode), CompressionMode.Decompress))
+            using (var compressee = new DeflateStream(new MemoryStream(indexCompresse), CompressionMode.Decompress))
             using (var index = new BinaryReader(compressee, Encoding.UTF8))
             {
                 int nombre = index.ReadInt32();

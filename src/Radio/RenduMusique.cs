@@ -110,12 +110,12 @@ namespace QuizAmstrad.Radio
         {
             // Position en 441es de pas : les échantillons de sortie
             // tombent exactement aux positions 1250 × k / 441.
-            long dixiemes = position * Numerateur;
-            long dernier = dixiemes / Denominateur + TailleFiltre;
+            long positionFine = position * Numerateur;
+            long dernier = positionFine / Denominateur + TailleFiltre;
             while (pasProduits < dernier)
                 ProduirePas();
 
-            float[] filtre = Filtres[(int)(dixiemes % Denominateur)];
+            float[] filtre = Filtres[(int)(positionFine % Denominateur)];
             double g = 0, d = 0;
             // Index masqué : les pas les plus anciens s'additionnent en premier.
             int i = (int)((dernier - TailleFiltre) & (TailleAnneau - 1));
@@ -150,24 +150,24 @@ namespace QuizAmstrad.Radio
 
         private static float[][] CreerFiltres()
         {
-            const double fonction = 0.42;
-            const double premiere = 0.5;
-            const double seconde = 0.08;
+            const double a0 = 0.42;
+            const double a1 = 0.5;
+            const double a2 = 0.08;
             var filtres = new float[Denominateur][];
             double frequenceEffective = 2.0 * Coupure / PasParSeconde;
-            for (int numerateur = 0; numerateur < Denominateur; numerateur++)
+            for (int phase = 0; phase < Denominateur; phase++)
             {
                 var brut = new double[TailleFiltre];
                 double somme = 0;
-                double decalage = numerateur / (double)Denominateur;
-                const int _sommet = TailleFiltre / 2 - 1;
+                double decalage = phase / (double)Denominateur;
+                const int sommet = TailleFiltre / 2 - 1;
                 for (int k = 0; k < TailleFiltre; k++)
                 {
-                    double x = k - _sommet - decalage;
-                    double position = (2.0 * Math.PI) * (x / TailleFiltre + premiere);
-                    double blackman = fonction -
-                        premiere * Math.Cos(position) +
-                        seconde * Math.Cos(position + position);
+                    double x = k - sommet - decalage;
+                    double angle = (2.0 * Math.PI) * (x / TailleFiltre + 0.5);
+                    double blackman = a0 -
+                        a1 * Math.Cos(angle) +
+                        a2 * Math.Cos(angle + angle);
                     double sinus = x != 0 && Math.Abs(x) >= 1e-9
                         ? Math.Sin(Math.PI * frequenceEffective * x) /
                           (Math.PI * frequenceEffective * x)
@@ -178,7 +178,7 @@ namespace QuizAmstrad.Radio
                 var filtre = new float[TailleFiltre];
                 for (int k = 0; k < TailleFiltre; k++)
                     filtre[k] = (float)(brut[k] / somme);
-                filtres[numerateur] = filtre;
+                filtres[phase] = filtre;
             }
             return filtres;
         }
